@@ -86,7 +86,7 @@ namespace MiddleTierConfig
                 {
                     strInstallationName = Context.Parameters["InstallationName"].Trim();
                     virtualDir = Context.Parameters["assemblypath"].Trim();
-                    int indexOfVirtualDir = virtualDir.LastIndexOf("\\");
+                    int indexOfVirtualDir = virtualDir.LastIndexOf(Path.DirectorySeparatorChar);
                     virtualDir = virtualDir.Substring(0, indexOfVirtualDir);
                 }
 
@@ -210,7 +210,7 @@ namespace MiddleTierConfig
                 FocusERP focusERPObject = null;
                 XmlSerializer xmlseri = new XmlSerializer(typeof(FocusERP));
                 string path = this.GetType().Assembly.Location;
-                path = path.Substring(0, path.LastIndexOf("\\")) + "\\bin\\XMLFiles\\CompanyList.xml";
+                path = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar)) + "\\bin\\XMLFiles\\CompanyList.xml";
                 string strPath = path.Substring(0, path.LastIndexOf("\\"));
 
                 if (!File.Exists(path))
@@ -240,7 +240,7 @@ namespace MiddleTierConfig
         private void WriteToDBConfigFile(string Server, string UserID, string Password, string DatabaseName)
 		{
 			string configFilePath = this.GetType().Assembly.Location;
-			int indexOfDll = configFilePath.LastIndexOf("\\");
+			int indexOfDll = configFilePath.LastIndexOf(Path.DirectorySeparatorChar);
             configFilePath = configFilePath.Substring(0, indexOfDll) + "\\bin\\XMLFiles\\DbConfig.xml";
 			
 			DataSet myDataSet = new DataSet("DBConfigSettings");
@@ -259,7 +259,7 @@ namespace MiddleTierConfig
         {
             try {
                 string configFilePath = this.GetType().Assembly.Location;
-                int indexOfDll = configFilePath.LastIndexOf("\\");
+                int indexOfDll = configFilePath.LastIndexOf(Path.DirectorySeparatorChar);
                 configFilePath = configFilePath.Substring(0, indexOfDll) + "\\bin\\XMLFiles\\DbConfig.xml";
 
                 DataSet dsMyDataSet = new DataSet("DBConfigSettings");

@@ -12,6 +12,7 @@ namespace MiddleTierConfig
 	{
 		private System.Windows.Forms.GroupBox groupBox1;
 		private System.Windows.Forms.Button btnOk;
+		private System.Windows.Forms.Button btnBrowse;
 		public System.Windows.Forms.TextBox txtFolderPath;
 		/// <summary>
 		/// Required designer variable.
@@ -40,6 +41,7 @@ namespace MiddleTierConfig
 			this.groupBox1 = new System.Windows.Forms.GroupBox();
 			this.txtFolderPath = new System.Windows.Forms.TextBox();
 			this.btnOk = new System.Windows.Forms.Button();
+			this.btnBrowse = new System.Windows.Forms.Button();
 			this.groupBox1.SuspendLayout();
 			this.SuspendLayout();
 			// 
@@ -70,12 +72,23 @@ namespace MiddleTierConfig
 			this.btnOk.UseVisualStyleBackColor = true;
 			this.btnOk.Click += new System.EventHandler(this.btnOk_Click);
 			// 
+			// btnBrowse
+			// 
+			this.btnBrowse.Location = new System.Drawing.Point(415, 62);
+			this.btnBrowse.Name = "btnBrowse";
+			this.btnBrowse.Size = new System.Drawing.Size(75, 23);
+			this.btnBrowse.TabIndex = 1;
+			this.btnBrowse.Text = "Browse...";
+			this.btnBrowse.UseVisualStyleBackColor = true;
+			this.btnBrowse.Click += new System.EventHandler(this.btnBrowse_Click);
+			// 
 			// frmDbPath
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(587, 90);
 			this.Controls.Add(this.btnOk);
+			this.Controls.Add(this.btnBrowse);
 			this.Controls.Add(this.groupBox1);
 			this.Name = "frmDbPath";
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
