@@ -17,7 +17,7 @@ namespace SQLDMO
 			{
 				using (TcpClient client = new TcpClient())
 				{
-					if (client.ConnectAsync("127.0.0.1", 1433).Wait(1000) && client.Connected)
+					if (client.ConnectAsync("127.0.0.1", 1433).Wait(1000))
 						names.Add("(local)");
 				}
 			}

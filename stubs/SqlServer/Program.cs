@@ -117,9 +117,9 @@ namespace SqlServer
 			}
 
 			MemoryStream reply = new MemoryStream();
-			BinaryWriter writer = new BinaryWriter(reply, Encoding.Unicode);
+			BinaryWriter writer = new BinaryWriter(reply);
 			MemoryStream token = new MemoryStream();
-			BinaryWriter body = new BinaryWriter(token, Encoding.Unicode);
+			BinaryWriter body = new BinaryWriter(token);
 			bool accepted = loginUser == user && Encoding.Unicode.GetString(secret) == password;
 			if (accepted)
 			{
