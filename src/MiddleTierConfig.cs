@@ -59,6 +59,7 @@ namespace MiddleTierConfig
                 myProc.StartInfo.UseShellExecute = false;
                 myProc.Start();
                 myProc.WaitForExit();
+                myProc.Close();
             }
             else
             {
@@ -69,6 +70,7 @@ namespace MiddleTierConfig
                 myProc.StartInfo.UseShellExecute = false;
                 myProc.Start();
                 myProc.WaitForExit();
+                myProc.Close();
             }
         }
 
@@ -248,7 +250,7 @@ namespace MiddleTierConfig
 			if(myDataSet != null)
 			{
 				myDataSet.Tables["Database"].Rows[0]["Data_Source"]= Server;
-				myDataSet.Tables["Database"].Rows[0]["Initial_Catalog"]= "Focus8";
+				myDataSet.Tables["Database"].Rows[0]["Initial_Catalog"]= DatabaseName;
 				myDataSet.Tables["Database"].Rows[0]["User_Id"] = UserID;
 				myDataSet.Tables["Database"].Rows[0]["Password"] = Password;
 				myDataSet.WriteXml(configFilePath);
@@ -432,9 +434,10 @@ namespace MiddleTierConfig
         private bool CheckWebServiceExists(string webServiceURL)
         {
             System.Net.WebRequest myWebRequest = System.Net.WebRequest.Create(webServiceURL);
-            System.Net.WebResponse myWebResponse = myWebRequest.GetResponse();
+            System.Net.WebResponse myWebResponse = null;
             try
             {
+                myWebResponse = myWebRequest.GetResponse();
                 System.IO.Stream responseStream = myWebResponse.GetResponseStream();
 
                 System.Text.Encoding responseEncoding = System.Text.Encoding.GetEncoding("utf-8");

@@ -123,10 +123,11 @@ namespace MiddleTierConfig
 				{
 					if(!Directory.Exists(txtFolderPath.Text.Trim()))
 					{
+						bool blnExisted = Directory.Exists(txtFolderPath.Text.Trim().Replace(" ","_"));
 						DirectoryInfo objDirectoryInfo = Directory.CreateDirectory(txtFolderPath.Text.Trim().Replace(" ","_"));
 						if(MessageBox.Show("Full File Path " + System.Environment.NewLine + objDirectoryInfo.FullName,"Directory Confirmation",MessageBoxButtons.YesNo ,MessageBoxIcon.Question)== DialogResult.No)
 						{
-							Directory.Delete(objDirectoryInfo.FullName,true);
+							if(!blnExisted) Directory.Delete(objDirectoryInfo.FullName,true);
 							return;
 						}
 						else
@@ -142,7 +143,7 @@ namespace MiddleTierConfig
 					return;
 				}
 			}
-			catch(DirectoryNotFoundException ex)
+			catch(Exception ex)
 			{
 				MessageBox.Show(ex.Message,Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return;
@@ -167,6 +168,7 @@ namespace MiddleTierConfig
 				grantPermissions.StartInfo.UseShellExecute = false;
 				grantPermissions.Start();
 				grantPermissions.WaitForExit();
+				grantPermissions.Close();
 			}
 			else
 			{
@@ -177,6 +179,7 @@ namespace MiddleTierConfig
 				grantPermissions.StartInfo.UseShellExecute  = false;
 				grantPermissions.Start();
 				grantPermissions.WaitForExit();
+				grantPermissions.Close();
 			}
 
 		}

@@ -243,7 +243,7 @@ namespace MiddleTierConfig
 		/// </summary>
 		public string Password
 		{
-			get {return this.txtUserPwd.Text.Trim();}
+			get {return this.txtUserPwd.Text;}
 		}
 
 		/// <summary>
@@ -316,7 +316,7 @@ namespace MiddleTierConfig
 					csBuilder.DataSource = cmbServer.Text.Trim();
 					csBuilder.UserID = txtUserID.Text.Trim();
 					csBuilder.InitialCatalog = "master";
-					if(this.txtUserPwd.Text.Trim() != "") csBuilder.Password = this.txtUserPwd.Text.Trim();
+					if(this.txtUserPwd.Text != "") csBuilder.Password = this.txtUserPwd.Text;
 					sqlCn = new SqlConnection(csBuilder.ConnectionString);
 					sqlCmd = new SqlCommand(String.Format("Select Count(*) From SysDatabases Where [Name] = '{0}'",this.m_strMainDBName) ,sqlCn);
 					try

@@ -22,7 +22,7 @@ namespace MiddleTierConfig.Tests
 		public void LoginIsCheckedAgainstTheServerAndAWrongPasswordIsCleared()
 		{
 			string server = Path.Combine(Path.GetDirectoryName(typeof(DialogTests).Assembly.Location), "SqlServer.exe");
-			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + server + "\" admin secret") { UseShellExecute = false, RedirectStandardOutput = true };
+			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + server + "\" admin \" secret \"") { UseShellExecute = false, RedirectStandardOutput = true };
 			using (Process sqlServer = Process.Start(start))
 			{
 				try
@@ -45,7 +45,7 @@ namespace MiddleTierConfig.Tests
 						.On("Database User Details", form =>
 						{
 							passwordAfterRefusal = Gui.Find<TextBox>(form, "txtUserPwd").Text;
-							Fill(form, "(local)", "admin", "secret");
+							Fill(form, "(local)", "admin", " secret ");
 						}))
 					{
 						result = dialog.ShowDialog();
@@ -80,9 +80,12 @@ namespace MiddleTierConfig.Tests
 		}
 
 		[Fact]
-		public void EmptyPathIsRefusedAndANewFolderIsDeletedOnNo()
+		public void EmptyOrUnusablePathIsRefusedAndOnlyANewFolderIsDeletedOnNo()
 		{
 			string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			string file = Path.GetTempFileName();
+			string kept = Path.Combine(Directory.CreateDirectory(folder + "_old").FullName, "kept.mdf");
+			File.WriteAllText(kept, "");
 			using (frmDbPath dialog = new frmDbPath())
 			using (Gui gui = new Gui()
 				.On("Select Database path", form => Gui.Click(form, "btnOk"))
@@ -93,12 +96,27 @@ namespace MiddleTierConfig.Tests
 					Gui.Click(form, "btnOk");
 				})
 				.On("Directory Confirmation", Gui.Answer(DialogResult.No))
+				.On("Select Database path", form =>
+				{
+					dialog.txtFolderPath.Text = folder + " old";
+					Gui.Click(form, "btnOk");
+				})
+				.On("Directory Confirmation", Gui.Answer(DialogResult.No))
+				.On("Select Database path", form =>
+				{
+					dialog.txtFolderPath.Text = file;
+					Gui.Click(form, "btnOk");
+				})
+				.On("Select Database path", Gui.Answer(DialogResult.OK))
 				.On("Select Database path", Gui.Answer(DialogResult.Cancel)))
 			{
 				Assert.Equal(DialogResult.Cancel, dialog.ShowDialog());
-				Assert.Equal(5, gui.Seen.Count);
+				Assert.Equal(9, gui.Seen.Count);
 			}
 			Assert.False(Directory.Exists(folder));
+			Assert.True(File.Exists(kept));
+			Directory.Delete(folder + "_old", true);
+			File.Delete(file);
 		}
 	}
 }

@@ -50,11 +50,11 @@ namespace MiddleTierConfig.Tests
 			return dataSet.Tables[name];
 		}
 
-		private void WriteDbSettings(bool msde, string server, string user, string password)
+		private void WriteDbSettings(bool msde, string server, string user, string password, string database)
 		{
 			File.WriteAllText(Path.Combine(folder, "DbSettings.xml"),
 				"<DBSettings><DBTable><blnMSDEDatabase>" + msde.ToString().ToLower() + "</blnMSDEDatabase><dbSvr>" + server +
-				"</dbSvr><dbUserID>" + user + "</dbUserID><dbUserPwd>" + password + "</dbUserPwd><dbName>Focus8</dbName></DBTable></DBSettings>");
+				"</dbSvr><dbUserID>" + user + "</dbUserID><dbUserPwd>" + password + "</dbUserPwd><dbName>" + database + "</dbName></DBTable></DBSettings>");
 		}
 
 		[Fact]
@@ -94,13 +94,14 @@ namespace MiddleTierConfig.Tests
 		[Fact]
 		public void SavedSqlLoginIsReusedWithoutAsking()
 		{
-			WriteDbSettings(false, "db-host", "admin", "pw1");
+			WriteDbSettings(false, "db-host", "admin", "pw1", "Sales");
 
 			using (new Gui())
 				Installer("Web").Install(new Hashtable());
 
 			DataRow database = Table(dbConfig, "Database").Rows[0];
 			Assert.Equal("db-host", database["Data_Source"]);
+			Assert.Equal("Sales", database["Initial_Catalog"]);
 			Assert.Equal("admin", database["User_Id"]);
 			Assert.Equal("pw1", database["Password"]);
 		}
@@ -108,7 +109,7 @@ namespace MiddleTierConfig.Tests
 		[Fact]
 		public void MasterServicesInstallAsksForTheDatabasePathAndWritesTheCompanyList()
 		{
-			WriteDbSettings(false, "(local)", "sa", "");
+			WriteDbSettings(false, "(local)", "sa", "", "Focus8");
 			string databasePath = Path.Combine(folder, "Databases");
 			using (new Gui()
 				.On("Select Database path", form =>
