@@ -14,7 +14,7 @@ namespace MiddleTierConfig
 			MD5CryptoServiceProvider HashProvider = new MD5CryptoServiceProvider();
 			byte[] arrInputAsBytes = enc.GetBytes(strData);
 			byte[] arrHashedKey = HashProvider.ComputeHash(enc.GetBytes(strPassword));
-			byte[] arrEncypted = null;
+			byte[] arrEncrypted = null;
 
 			// Create a new TripleDES service provider 
 			TripleDESCryptoServiceProvider tdsp = new TripleDESCryptoServiceProvider();
@@ -24,10 +24,10 @@ namespace MiddleTierConfig
 			{
 				// assign the key 
 				tdsp.Key = arrHashedKey;
-				ICryptoTransform EncrptTran = tdsp.CreateEncryptor();
+				ICryptoTransform EncryptTran = tdsp.CreateEncryptor();
 
 				// finally we are ready to encrypt the byte array. 
-				arrEncypted = EncrptTran.TransformFinalBlock(arrInputAsBytes, 0, arrInputAsBytes.Length);
+				arrEncrypted = EncryptTran.TransformFinalBlock(arrInputAsBytes, 0, arrInputAsBytes.Length);
 			}
 			finally
 			{
@@ -37,7 +37,7 @@ namespace MiddleTierConfig
 			}
 
 			// always convert the encrypted array to Base64 (Text) format.
-			return Convert.ToBase64String(arrEncypted);
+			return Convert.ToBase64String(arrEncrypted);
 		}
 
 		public static string DecryptString(string strData, string strPassword)
@@ -55,10 +55,10 @@ namespace MiddleTierConfig
 			try
 			{
 				tdsp.Key = arrHashedKey;
-				ICryptoTransform DecrptTran = tdsp.CreateDecryptor();
+				ICryptoTransform DecryptTran = tdsp.CreateDecryptor();
 				// The conversion back to plain text is fairly close to the 
 				//  encryption but in reverse. 
-				arrFinal = DecrptTran.TransformFinalBlock(arrInput, 0, arrInput.Length);
+				arrFinal = DecryptTran.TransformFinalBlock(arrInput, 0, arrInput.Length);
 			}
 			finally
 			{

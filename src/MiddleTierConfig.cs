@@ -48,9 +48,9 @@ namespace MiddleTierConfig
         private void GrantPermission(string strFolder)
         {
             OperatingSystem os = Environment.OSVersion;
-            Boolean blnIs64BitOs = (os.Platform == PlatformID.Win32NT && os.Version.Major >= 6);
+            Boolean blnIsVistaOrLater = (os.Platform == PlatformID.Win32NT && os.Version.Major >= 6);
             // On Windows Vista or later give full-permission to 'IIS_IUSRS'
-            if (blnIs64BitOs)
+            if (blnIsVistaOrLater)
             {
                 System.Diagnostics.Process myProc = new System.Diagnostics.Process();
                 myProc.StartInfo.FileName = "icacls.exe";
@@ -96,19 +96,19 @@ namespace MiddleTierConfig
                 string msiPath = asmExe.Location;
 
                 RegistryKey regBase = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
-                RegistryKey regMythingy = regBase.CreateSubKey("Focus");
-                regMythingy.SetValue(strInstallationName + " Virtual Dir", virtualDir);
+                RegistryKey regFocus = regBase.CreateSubKey("Focus");
+                regFocus.SetValue(strInstallationName + " Virtual Dir", virtualDir);
 
                 if (strInstallationName != "FocusIntegration")
                 {
-                    string strSturtuppath = Environment.CurrentDirectory;
+                    string strStartupPath = Environment.CurrentDirectory;
                     bool blnMSDEDatabase = false;
                     string dbSvr = "";
                     string dbUserID = "";
                     string dbUserPwd = "";
                     string dbName = "";
 
-                    if (!System.IO.File.Exists(strSturtuppath + @"\DbSettings.xml"))
+                    if (!System.IO.File.Exists(strStartupPath + @"\DbSettings.xml"))
                     {
                         //Database install info form.
                         frmDBUserInfo objDbInfo = new frmDBUserInfo();
@@ -127,7 +127,7 @@ namespace MiddleTierConfig
                             dbName = objDbInfo.DatabaseName;
 
                             //Write database user info to hidden file before restoring database.
-                            WriteDbSettings(strSturtuppath + @"\DbSettings.xml", blnMSDEDatabase, dbSvr, dbUserID, dbUserPwd, dbName);
+                            WriteDbSettings(strStartupPath + @"\DbSettings.xml", blnMSDEDatabase, dbSvr, dbUserID, dbUserPwd, dbName);
                         }
 
                     }//end not exists DbSettings.xml
@@ -135,7 +135,7 @@ namespace MiddleTierConfig
                     {
                         //Load the DbSettings.xml datatable and get the db info.
                         DataSet dsDBSettings = new DataSet("DBSettings");
-                        dsDBSettings.ReadXml(strSturtuppath + @"\DbSettings.xml");
+                        dsDBSettings.ReadXml(strStartupPath + @"\DbSettings.xml");
 
                         if (dsDBSettings.Tables.Contains("DBTable"))
                         {
@@ -218,20 +218,20 @@ namespace MiddleTierConfig
                 if (!File.Exists(path))
                 {
                     string strDataBasePath = "";
-                    frmDbPath dfrmDbPath = new frmDbPath();
-                    if (dfrmDbPath.ShowDialog() == DialogResult.OK)
+                    frmDbPath objDbPath = new frmDbPath();
+                    if (objDbPath.ShowDialog() == DialogResult.OK)
                     {
-                        strDataBasePath = dfrmDbPath.txtFolderPath.Text;
+                        strDataBasePath = objDbPath.txtFolderPath.Text;
                     }
-                    StreamWriter TextWriter;
+                    StreamWriter textWriter;
                     focusERPObject = new FocusERP() { DataBasePath = strDataBasePath + "\\", DatabaseInitial = "Focus8", Company = new Company[0] };
                     if (!Directory.Exists(focusERPObject.DataBasePath))
                         Directory.CreateDirectory(focusERPObject.DataBasePath);
                     GrantPermission(strPath);
-                    TextWriter = new StreamWriter(path);
-                    xmlseri.Serialize(TextWriter, focusERPObject);
-                    TextWriter.Flush();
-                    TextWriter.Close();
+                    textWriter = new StreamWriter(path);
+                    xmlseri.Serialize(textWriter, focusERPObject);
+                    textWriter.Flush();
+                    textWriter.Close();
                 }
             }
             catch (Exception ex) {
