@@ -92,9 +92,6 @@ namespace MiddleTierConfig
                     virtualDir = virtualDir.Substring(0, indexOfVirtualDir);
                 }
 
-                System.Reflection.Assembly asmExe = this.GetType().Assembly;
-                string msiPath = asmExe.Location;
-
                 RegistryKey regBase = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
                 RegistryKey regFocus = regBase.CreateSubKey("Focus");
                 regFocus.SetValue(strInstallationName + " Virtual Dir", virtualDir);
@@ -290,8 +287,6 @@ namespace MiddleTierConfig
             {
                 string mappedPath = @"\\server\c$\Home\" + homeFolder + @"\" + accountName;
                 System.IO.Directory.CreateDirectory(mappedPath);
-                string path = @"C:\Home\" + homeFolder + @"\" + accountName;
-                string shareName = accountName + "$";
                 FolderACL(accountName, mappedPath);
             }
             catch (Exception e)
@@ -469,7 +464,7 @@ namespace MiddleTierConfig
             try
             {
                 webServiceNameindex = webServiceName.LastIndexOf("/");
-                length = webServiceName.ToString().Trim().Length;
+                length = webServiceName.Trim().Length;
                 webServiceFullName = webServiceName.Substring(webServiceNameindex + 1, length - 1 - webServiceNameindex);
 
                 webServiceName = "http://" + webServerName + "/" + webServices + "/" + webServiceFullName;

@@ -158,7 +158,7 @@ namespace MiddleTierConfig
 		private void GrantPermission(string strFolder)
 		{
 			OperatingSystem osInfo = System.Environment.OSVersion;
-			bool bNT6 = (osInfo.Platform == PlatformID.Win32NT)?(osInfo.Version.Major >=6)?true:false:false;
+			bool bNT6 = (osInfo.Platform == PlatformID.Win32NT && osInfo.Version.Major >= 6);
 			if(bNT6)
 			{
 				Process grantPermissions = new Process();
@@ -174,7 +174,7 @@ namespace MiddleTierConfig
 			{
 				Process grantPermissions = new Process();
 				grantPermissions.StartInfo.FileName  = "cacls.exe";
-				grantPermissions.StartInfo.Arguments =  "\"" + strFolder + "\"" +  @" /e /c /g ASPNET" + ":F";
+				grantPermissions.StartInfo.Arguments =  "\"" + strFolder + "\"" +  @" /e /c /g ASPNET:F";
 				grantPermissions.StartInfo.CreateNoWindow = true;
 				grantPermissions.StartInfo.UseShellExecute  = false;
 				grantPermissions.Start();
